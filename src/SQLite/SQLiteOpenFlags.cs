@@ -1,0 +1,26 @@
+using System;
+
+namespace SQLite{
+	/// <summary>
+	/// Most values are single bits combined with |.
+	/// </summary>
+	[Flags]
+	public enum SQLiteOpenFlags
+	{
+		ReadOnly = 0x00000001,
+	    ReadWrite = 0x00000002,
+	    Create = 0x00000004,
+		NoMutex = 0x00008000,
+		FullMutex = 0x00010000,
+		SharedCache = 0x00020000,
+		PrivateCache = 0x00040000,
+		/// <summary>
+		/// The protection values are not single bits: 0x00300000 is 0x00100000 | 0x00200000. Mask
+		/// them and compare for equality, since HasFlag gives a false match.
+		/// </summary>
+		ProtectionComplete = 0x00100000,
+		ProtectionCompleteUnlessOpen = 0x00200000,
+		ProtectionCompleteUntilFirstUserAuthentication = 0x00300000,
+		ProtectionNone = 0x00400000
+	}
+}
