@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using System;
 using System.IO.Ports;
 using DeviceTesterTool.Helpers;
-using Com.SharpZebra.Ports;
 
 using Com.SharpZebra.Printing;
 using Com.SharpZebra.Commands;

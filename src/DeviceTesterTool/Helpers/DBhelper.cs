@@ -16,6 +16,7 @@ namespace DeviceTesterTool.Helpers
     {
       // Stored under the local application data folder as DeviceTesterTool\testLog.db3.
       string docsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeviceTesterTool", "testLog.db3");
+      Directory.CreateDirectory(Path.GetDirectoryName(docsPath));
       _db = new SQLiteConnection(docsPath, false);
       _db.CreateTable<TestRecord>();
     }

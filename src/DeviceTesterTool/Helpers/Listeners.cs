@@ -2,6 +2,8 @@ using System;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Management;
+using System.IO.Ports;
+using System.Linq;
 
 namespace DeviceTesterTool.Helpers
 {
@@ -48,5 +50,41 @@ namespace DeviceTesterTool.Helpers
         public List<USBDeviceInfo> SerialPorts => _devices;
 
         public EventType EventType => _eventType;
+    }
+
+    /// <summary>
+    /// Polls SerialPort.GetPortNames once a second and raises PortsChanged for the ports that came
+    /// and the ports that went; System.Management's event watchers do not run under Mono.
+    /// </summary>
+    public class PortListener
+    {
+        private readonly System.Timers.Timer _timer = new System.Timers.Timer(1000);
+        private string[] _ports = SerialPort.GetPortNames();
+
+        public event EventHandler<PortsChangedArgs> PortsChanged;
+
+        public PortListener()
+        {
+            _timer.Elapsed += (sender, e) => Poll();
+        }
+
+        public void Start() => _timer.Start();
+
+        private void Poll()
+        {
+            var ports = SerialPort.GetPortNames();
+            RaiseChange(EventType.Insertion, ports.Except(_ports));
+            RaiseChange(EventType.Removal, _ports.Except(ports));
+            _ports = ports;
+        }
+
+        private void RaiseChange(EventType eventType, IEnumerable<string> ports)
+        {
+            var devices = ports.Select(port => new USBDeviceInfo(port, port, "Serial port")).ToList();
+            if (devices.Count > 0)
+            {
+                PortsChanged.Raise(this, new PortsChangedArgs(eventType, devices));
+            }
+        }
     }
 }
