@@ -26,6 +26,7 @@ namespace DeviceTesterTool
         private readonly SynchronizationContext _context = SynchronizationContext.Current;
         private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
         private readonly object _ioLock = new object();
+        private Task _queue = Task.CompletedTask;
         private PortListener _portListener;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -160,7 +161,7 @@ namespace DeviceTesterTool
         /// <summary>
         /// Runs even while the start of the audio test is in progress, after it on the port.
         /// </summary>
-        public void StopAudioTest() => _ = Task.Run(() => Io(() => Command("AT+AUDIO=0").Any(), ShowError));
+        public void StopAudioTest() => _ = Io(() => Command("AT+AUDIO=0").Any(), ShowError);
 
         /// <summary>
         /// Disconnects, with Status "Device removed", when the connected device's port disappears.
@@ -286,7 +287,7 @@ namespace DeviceTesterTool
             OperationInProgress = true;
             try
             {
-                return await Task.Run(() => Io(work, fail));
+                return await Io(work, fail);
             }
             finally
             {
@@ -294,18 +295,26 @@ namespace DeviceTesterTool
             }
         }
 
-        private T Io<T>(Func<T> work, Func<string, T> fail)
+        /// <summary>
+        /// Queues work for the port, on the thread pool, after the work queued before it.
+        /// </summary>
+        private Task<T> Io<T>(Func<T> work, Func<string, T> fail)
         {
             lock (_ioLock)
             {
-                try
+                var task = _queue.ContinueWith(previous =>
                 {
-                    return work();
-                }
-                catch (Exception ex)
-                {
-                    return fail(ex is TimeoutException ? "Timeout" : ex.Message);
-                }
+                    try
+                    {
+                        return work();
+                    }
+                    catch (Exception ex)
+                    {
+                        return fail(ex is TimeoutException ? "Timeout" : ex.Message);
+                    }
+                }, TaskScheduler.Default);
+                _queue = task;
+                return task;
             }
         }
 
