@@ -11,7 +11,7 @@ namespace DeviceTesterTool
         {
             Logger.Setup();
             Application.EnableVisualStyles();
-            Application.Run(new Form());
+            Application.Run(new MainForm());
         }
     }
 }

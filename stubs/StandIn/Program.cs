@@ -13,8 +13,11 @@ namespace StandIn
                 case "device":
                     new DeviceStandIn(args.Skip(1).ToArray()).Run();
                     return 0;
+                case "service":
+                    ServiceStandIn.Run(args[1], args[2]);
+                    return 0;
             }
-            Console.Error.WriteLine("usage: StandIn.exe device [--name GSW2] [--imei <15 digits>] [--no-network] [--fail pwr,mem,lcd]");
+            Console.Error.WriteLine("usage: StandIn.exe device [--name GSW2] [--imei <15 digits>] [--no-network] [--fail pwr,mem,lcd] | service <url prefix> <devices.json>");
             return 2;
         }
     }
