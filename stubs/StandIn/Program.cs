@@ -16,8 +16,11 @@ namespace StandIn
                 case "service":
                     ServiceStandIn.Run(args[1], args[2]);
                     return 0;
+                case "printer":
+                    PrinterStandIn.Run();
+                    return 0;
             }
-            Console.Error.WriteLine("usage: StandIn.exe device [--name GSW2] [--imei <15 digits>] [--no-network] [--fail pwr,mem,lcd] | service <url prefix> <devices.json>");
+            Console.Error.WriteLine("usage: StandIn.exe device [--name GSW2] [--imei <15 digits>] [--no-network] [--fail pwr,mem,lcd] | service <url prefix> <devices.json> | printer");
             return 2;
         }
     }

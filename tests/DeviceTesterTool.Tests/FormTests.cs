@@ -2,14 +2,18 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using Com.SharpZebra.Printing;
 using DeviceTesterTool.Helpers;
+using DeviceTesterTool.Properties;
 using Xunit;
 
 namespace DeviceTesterTool.Tests
 {
     /// <summary>
-    /// The main window as Program makes it, under Xvfb, and the label data it shows.
+    /// The main window as Program makes it, under Xvfb, the label data it shows, and labels that no
+    /// printer takes.
     /// </summary>
     public class FormTests : IClassFixture<StandIns>
     {
@@ -21,8 +25,12 @@ namespace DeviceTesterTool.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", TestLogTests.Folder);
         }
 
+        /// <summary>
+        /// Leaves the test's own synchronization context in place, where its awaits go on.
+        /// </summary>
         public static MainForm NewForm()
         {
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             Application.EnableVisualStyles();
             return new MainForm();
         }
@@ -38,6 +46,16 @@ namespace DeviceTesterTool.Tests
                 Assert.All(new[] { "Port", "Clear SD", "Modem mode", "Connect", "Connect as modem" }, name => Assert.True(Find(form, name).Enabled, name));
                 Assert.All(new[] { "Disconnect", "Output test", "Start audio", "Call", "Power test", "Send" }, name => Assert.False(Find(form, name).Enabled, name));
             }
+        }
+
+        [Fact]
+        public async Task LabelsTimeOutWhenNoPrinterTakesThem()
+        {
+            var controller = new MainController(NewForm());
+
+            Assert.Equal(Resources.ErrorPrintingLabel, await controller.PrintModulLabel("GSW2 modul LTE", "100234", "356938035643809", 1));
+            Assert.Equal(0, PrinterUtils.CheckPrinterQueue("ZebraSmall"));
+            Assert.Equal("error", await controller.PrintSerialLabel("GSW2 modul", "100234"));
         }
 
         [Fact]

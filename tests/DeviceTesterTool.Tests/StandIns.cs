@@ -45,8 +45,15 @@ namespace DeviceTesterTool.Tests
             }
         }
 
+        /// <summary>
+        /// Starts the process under key, unless one runs there already.
+        /// </summary>
         public Process Start(string key, string file, string arguments)
         {
+            if (_processes.ContainsKey(key))
+            {
+                return _processes[key];
+            }
             var process = new Process { StartInfo = new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true } };
             var errors = _errors[key] = new List<string>();
             process.ErrorDataReceived += (sender, e) => { lock (errors) { errors.Add(e.Data); } };
