@@ -227,7 +227,7 @@ namespace DeviceTesterTool
         public void EnableCallModeControls(bool enabled)
         {
             SetDeviceOperations(!enabled);
-            _deviceGroups[2].Enabled = true;
+            _deviceGroups[2].Enabled = _model.Connected;
             _number.Enabled = !enabled;
             _call.Enabled = !enabled;
             foreach (var key in _keys.Values)
