@@ -82,6 +82,7 @@ namespace DeviceTesterTool
                 }
                 else
                 {
+                    OperationsEnabled = true;
                     _mainView.EnableDeviceOperations();
                     _mainView.ChangeConnectivity(!_modelDevice.Connected);
                     // Which optional test rows and buttons are visible depends on substrings of
@@ -131,6 +132,7 @@ namespace DeviceTesterTool
                 }
                 else
                 {
+                    OperationsEnabled = true;
                     _mainView.EnableDeviceOperations();
                     _mainView.ChangeConnectivity(!_modelDevice.Connected);
                     _mainView.ShowExternalTestRows(_modelDevice.Name.Contains("GSW2"));

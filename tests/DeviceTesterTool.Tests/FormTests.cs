@@ -49,6 +49,20 @@ namespace DeviceTesterTool.Tests
         }
 
         [Fact]
+        public async Task ConnectingEnablesOperations()
+        {
+            var controller = new MainController(NewForm());
+
+            await controller.Connect(_standIns.Device(), false, false);
+            Assert.True(controller.OperationsEnabled);
+            controller.Disconnect();
+            Assert.False(controller.OperationsEnabled);
+            await controller.ConnectAsModem(_standIns.Device());
+            Assert.True(controller.OperationsEnabled);
+            controller.Disconnect();
+        }
+
+        [Fact]
         public async Task LabelsTimeOutWhenNoPrinterTakesThem()
         {
             var controller = new MainController(NewForm());

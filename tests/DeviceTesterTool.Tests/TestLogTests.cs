@@ -30,7 +30,7 @@ namespace DeviceTesterTool.Tests
             var db = new DBhelper();
             db.Clear();
             var day = new DateTime(2026, 3, 10, 8, 0, 0);
-            db.CreateRecord("GSW2", "2.4.7", "111", "1005", day.Ticks, "ana", "Test", "", true);
+            db.CreateRecord("GSW2", "2.4.7", "111", "", day.Ticks, "ana", "Test", "", true);
             db.CreateRecord("ZEUS4", "ZEUS4 LTE", "3.0", "LTE", "222", "1010", day.AddHours(2).Ticks, "bor",
                 new ServiceChoice { Choice = "Servis", Value = 4 }, "fixed", "Box A", true, true, "PCB 3.2");
             db.CreateRecord("GSW2", "2.4.7", "333", "1007", day.AddDays(1).Ticks, "ana", "Test", "", false);
@@ -74,6 +74,7 @@ namespace DeviceTesterTool.Tests
                 Assert.Equal(new object[] { "Box B", "fixed", "1010", "222", "Datum: 10.03.2026" },
                     new[] { "B5", "B9", "F5", "F6", "F7" }.Select(cell => cells[cell].Value));
             }
+            Assert.True(ExcelUtils.ExportToTestFile(records, serviceFile));
         }
 
         [Fact]

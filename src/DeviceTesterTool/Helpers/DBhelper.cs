@@ -121,8 +121,8 @@ namespace DeviceTesterTool.Helpers
       var rows = GetAllRecords();
       if (rows != null && rows.Count() > 0)
       {
-        // long.Parse throws on any stored serial that is not a whole number.
-        var snRows = rows.Where(x => x.SerialNo != null).Select(y => long.Parse(y.SerialNo));
+        // A stored serial that is not a whole number counts as 0.
+        var snRows = rows.Where(x => x.SerialNo != null).Select(y => { long sn; long.TryParse(y.SerialNo, out sn); return sn; });
         return snRows.Any() ? snRows.Max() : 0;
       }
 
