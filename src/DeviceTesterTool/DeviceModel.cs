@@ -72,7 +72,7 @@ namespace DeviceTesterTool
             Status = "Disconnected";
         }
 
-        public Task<string> Connect(DevicePort deviceConnection, bool sdclr, bool modemMode)
+        public Task<string> Connect(DevicePort deviceConnection, bool clearSd, bool modemMode)
         {
             return Run(() =>
             {
@@ -86,7 +86,7 @@ namespace DeviceTesterTool
                 DeviceSubType = DeviceTypes[0];
                 Phw = info["PHW"];
                 ReadModem(false);
-                if (sdclr)
+                if (clearSd)
                 {
                     Command("AT+SDCLR");
                 }

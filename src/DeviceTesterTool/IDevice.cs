@@ -73,11 +73,11 @@ namespace DeviceTesterTool
         /// Connect to the configured port
         /// Connect and read device / Test modul
         /// </summary>
-        /// <param name="sdclr">remove sd card</param>
+        /// <param name="clearSd">remove sd card</param>
         /// <param name="modemMode">set device as modem</param>
-        Task<String> Connect(DevicePort DeviceConnection, bool sdclr, bool modemMode);
+        Task<String> Connect(DevicePort deviceConnection, bool clearSd, bool modemMode);
         /// <returns>empty if ok, "Timeout" if timeout</returns>
-        Task<String> ConnectAsModem(DevicePort DeviceConnection);
+        Task<String> ConnectAsModem(DevicePort deviceConnection);
         /// <summary>
         /// Start Call test
         /// Connect to the configured port

@@ -52,10 +52,7 @@ namespace DeviceTesterTool
         void EnableConnectionOptions(bool enabled);
         void EnableCallModeControls(bool enabled);
         void EnablePowerModeControls(bool enable);
-        /// <summary>
-        /// Takes the flag as named, so check its sense before passing a value.
-        /// </summary>
-        void ShowExternalTestRows(bool hidden);
+        void ShowExternalTestRows(bool visible);
         void DialControlsVisibility(bool visible);
         void ShowOutputs(bool showAll);
         void ShowLcdButton(bool visible);

@@ -238,7 +238,7 @@ namespace DeviceTesterTool
 
         public void EnablePowerModeControls(bool enable) => SetDeviceOperations(!enable);
 
-        public void ShowExternalTestRows(bool hidden) => _externalRow.Visible = hidden;
+        public void ShowExternalTestRows(bool visible) => _externalRow.Visible = visible;
 
         public void DialControlsVisibility(bool visible) => _deviceGroups[2].Parent.Visible = visible;
 

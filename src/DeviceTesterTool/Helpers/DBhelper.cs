@@ -15,9 +15,9 @@ namespace DeviceTesterTool.Helpers
     public DBhelper()
     {
       // Stored under the local application data folder as DeviceTesterTool\testLog.db3.
-      string docsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeviceTesterTool", "testLog.db3");
-      Directory.CreateDirectory(Path.GetDirectoryName(docsPath));
-      _db = new SQLiteConnection(docsPath, false);
+      string dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DeviceTesterTool", "testLog.db3");
+      Directory.CreateDirectory(Path.GetDirectoryName(dbPath));
+      _db = new SQLiteConnection(dbPath, false);
       _db.CreateTable<TestRecord>();
     }
 
