@@ -205,7 +205,7 @@ namespace DeviceTesterTool
             _mainView.EnableCallModeControls(true);
             // The callback passes key data from the device to the keypad control while the call
             // runs.
-            string errors = await _modelDevice.StartCallTest(phoneNumber, new Action<string>(data => { _mainView.SignalPhoneKeyButton(data); }));
+            string errors = await _modelDevice.StartCallTest(phoneNumber, data => { _mainView.SignalPhoneKeyButton(data); });
             if (!string.IsNullOrEmpty(errors))
             {
                 MessageBox.Show(errors);

@@ -102,7 +102,7 @@ namespace DeviceTesterTool.Helpers
                 var rec = serviceRecords[i];
                 // Sheet names come from Id and ProductionName, so two records with the same pair
                 // collide.
-                AddSheetWithTemplate(excel, serviceRecords[i], string.Format("{0} - {1}", rec.Id, rec.ProductionName));
+                AddSheetWithTemplate(excel, rec, string.Format("{0} - {1}", rec.Id, rec.ProductionName));
               }
               excel.Workbook.Worksheets.Delete(excel.Workbook.Worksheets[1]);
               excel.Save();
