@@ -21,7 +21,7 @@ namespace DeviceTesterTool.Helpers
       {
         using (ExcelPackage excel = new ExcelPackage(new FileInfo(fileName)))
         {
-          if (excel.File.Exists && excel.Workbook.Worksheets["Test naprav"] != null)
+          if (excel.Workbook.Worksheets["Test naprav"] != null)
           {
             excel.Workbook.Worksheets.Delete("Test naprav");
           }
